@@ -20,7 +20,7 @@ public partial class SettingsWindow : Window
         var gatewayIndex = Array.IndexOf(config.GameArguments, "--gateway");
         // Reads the value after "--gateway"; if the flag or its value is missing, the box shows
         // the default host.
-        Gateway.Text = gatewayIndex >= 0 && gatewayIndex + 1 < config.GameArguments.Length ? config.GameArguments[gatewayIndex + 1] : "game.example";
+        Gateway.Text = gatewayIndex >= 0 && gatewayIndex + 1 < config.GameArguments.Length ? config.GameArguments[gatewayIndex + 1] : LauncherConfig.DefaultGateway;
     }
 
     private void Browse(object sender, RoutedEventArgs e)
@@ -48,6 +48,7 @@ public partial class SettingsWindow : Window
             {
                 GameManifestUrl = GameUrl.Text.Trim(),
                 LauncherManifestUrl = LauncherUrl.Text.Trim(),
+                PatchNotesUrl = config.PatchNotesUrl,
                 InstallDirectory = InstallPath.Text.Trim(),
                 GameArguments = arguments.ToArray(),
                 CheckIntervalMinutes = config.CheckIntervalMinutes,
