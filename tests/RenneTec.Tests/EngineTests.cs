@@ -43,6 +43,7 @@ public sealed class EngineTests : IDisposable
         Assert.Equal("world", Read("data/world.pak"));
         Assert.Equal("1.0.0", installation.ReadInstalled()!.Version);
         Assert.False(File.Exists(installation.PendingPath));
+        Assert.Empty(Directory.GetFiles(Path.Combine(installation.StateDirectory, "staging")));
         Assert.Empty((await CheckAsync(false)).Changed);
     }
 
@@ -79,6 +80,7 @@ public sealed class EngineTests : IDisposable
         Assert.Equal("world", Read("data/world.pak"));
         Assert.Equal("1.0.0", installation.ReadInstalled()!.Version);
         Assert.False(File.Exists(installation.PendingPath));
+        Assert.Empty(Directory.GetFiles(Path.Combine(installation.StateDirectory, "staging")));
     }
 
     [Fact]
