@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using RenneTec.Core.Models;
-using RenneTec.Core.Utilities;
 
 namespace RenneTec.Core.Services;
 
@@ -25,7 +24,6 @@ public sealed class InstallationService(string root)
     /// </summary>
     public GameManifest? ReadInstalled()
     {
-        SafePaths.RejectLinks(InstalledPath);
         if (!File.Exists(InstalledPath))
             return null;
         try
@@ -45,7 +43,6 @@ public sealed class InstallationService(string root)
     /// </summary>
     public void SaveInstalled(GameManifest manifest)
     {
-        SafePaths.RejectLinks(InstalledPath);
         Directory.CreateDirectory(StateDirectory);
         File.WriteAllText(InstalledPath + ".new", JsonSerializer.Serialize(manifest, ManifestJson.Options));
         File.Move(InstalledPath + ".new", InstalledPath, overwrite: true);
@@ -53,7 +50,6 @@ public sealed class InstallationService(string root)
 
     public void MarkPending()
     {
-        SafePaths.RejectLinks(PendingPath);
         Directory.CreateDirectory(StateDirectory);
         File.WriteAllText(PendingPath, DateTimeOffset.Now.ToString("O"));
     }
@@ -65,7 +61,6 @@ public sealed class InstallationService(string root)
     public IDisposable AcquireLock()
     {
         var path = Path.Combine(StateDirectory, "lock");
-        SafePaths.RejectLinks(path);
         Directory.CreateDirectory(StateDirectory);
         try
         {
