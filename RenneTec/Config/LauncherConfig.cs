@@ -64,18 +64,18 @@ public sealed class LauncherConfig
         void SetDefault(string key, string value, Func<string, bool> legacy)
         {
             // Only the first occurrence of each key is looked at.
-            int gateway = args.IndexOf(key);
-            if (gateway < 0)
+            int index = args.IndexOf(key);
+            if (index < 0)
             {
                 args.AddRange([key, value]);
             }
-            else if (gateway + 1 == args.Count || args[gateway + 1].StartsWith("--"))
+            else if (index + 1 == args.Count || args[index + 1].StartsWith("--"))
             {
-                args.Insert(gateway + 1, value);
+                args.Insert(index + 1, value);
             }
-            else if (legacy(args[gateway + 1]))
+            else if (legacy(args[index + 1]))
             {
-                args[gateway + 1] = value;
+                args[index + 1] = value;
             }
         }
         SetDefault("--gateway", DefaultGateway, value => value is "127.0.0.1" or "localhost" or "::1" or "203.0.113.10");
