@@ -23,7 +23,7 @@ public sealed class LauncherConfig
     /// <summary>
     /// Only the defaults; UpgradeConnectionDefaults adjusts values loaded from older settings.
     /// </summary>
-    public string[] GameArguments { get; set; } = ["--role", "client", "--gateway", "game.demo.example", "--port", "7777", "--accountUrl", "https://patch.demo.example"];
+    public string[] GameArguments { get; set; } = ["--role", "client", "--gateway", DefaultGateway, "--port", "7777", "--accountUrl", DefaultAccountUrl];
 
     public int CheckIntervalMinutes { get; set; } = 15;
 
