@@ -16,8 +16,7 @@ public static partial class PatchNotesParser
         PatchNotesSection? current = null;
         for (var index = 0; index < lines.Length; index++)
         {
-            var raw = lines[index];
-            var line = raw.Trim();
+            var line = lines[index].Trim();
             var number = index + 1;
             if (line.Length == 0)
                 continue;
