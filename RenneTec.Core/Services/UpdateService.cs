@@ -15,9 +15,9 @@ public sealed class UpdateService(InstallationService installation, DownloadServ
     {
         ManifestService.Validate(manifest);
         var changed = new List<ManifestFile>();
-        long total = 0, done = 0;
+        long done = 0;
         // Progress is in bytes hashed, so large files move the bar proportionally.
-        total = manifest.Files.Sum(f => f.Size);
+        var total = manifest.Files.Sum(f => f.Size);
         foreach (var file in manifest.Files)
         {
             token.ThrowIfCancellationRequested();
